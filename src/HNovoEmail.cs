@@ -1,0 +1,218 @@
+using System;
+using System.Net;
+using System.Net.Mail;
+using System.Security.Cryptography.X509Certificates;
+using System.Runtime.InteropServices;
+using Microsoft.VisualBasic;
+
+namespace CyriZo
+{
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    public class HNovoEmail
+    {
+
+        private string mSMTP;
+        private int mPorta;
+        private string mRemetenteEmail;
+        private string mRemetentePwd;
+        private string mDestinatariosEmail;
+        private string mAnexo;
+        private bool mSSL;
+        private string mRemetenteNome;
+        private string mCustomID;
+
+        public HNovoEmail()
+        {
+            mSMTP = "";
+            mPorta = 0;
+            mRemetenteEmail = "";
+            mRemetentePwd = "";
+            mDestinatariosEmail = "";
+            mAnexo = "";
+            mSSL = false;
+            mRemetenteNome = "";
+        }
+
+        public string CustomID
+        {
+            get { return mCustomID; }
+            set { mCustomID = value; }
+        }
+
+        public void ConfiguraServidor(string pSMTP, int pPorta, bool pUsaSSL_TLS)
+        {
+            mSMTP = pSMTP;
+            mPorta = pPorta;
+            mSSL = pUsaSSL_TLS;
+        }
+
+        public void Remetente(string pRemetenteNome, string pRemetenteEmail, string pSenha)
+        {
+            mRemetenteEmail = pRemetenteEmail;
+            mRemetenteNome = pRemetenteNome;
+            mRemetentePwd = pSenha;
+        }
+
+        public void AdicionarDestinatario(string pDestinatarioEmail)
+        {
+            mDestinatariosEmail = mDestinatariosEmail + pDestinatarioEmail + ";";
+        }
+
+        public void RemoverDestinatario(string pDestinatarioEmail)
+        {
+            mDestinatariosEmail = mDestinatariosEmail.Replace(pDestinatarioEmail + ";", "");
+        }
+
+        public void RemoverTodosDestinatarios()
+        {
+            mDestinatariosEmail = "";
+        }
+
+        public void AdicionarAnexo(string pCaminhoCompleto)
+        {
+            // Holds a single path; a second call replaces the first attachment rather than adding
+            // one.
+            mAnexo = pCaminhoCompleto;
+        }
+
+
+        public int EnviarEmailRet(string pAssunto, string pMensagem, ref string pRetornoErro)
+        {
+            return fEnviarEmail(pAssunto, pMensagem, ref pRetornoErro);
+        }
+
+        public int EnviarEmail(string pAssunto, string pMensagem)
+        {
+            string aux = "";
+            return fEnviarEmail(pAssunto, pMensagem, ref aux);
+        }
+
+        /// <summary>
+        /// Returns 0 on success and 1 on any failure. Failures from validation or from building
+        /// addresses and the attachment set no error text, and only exceptions thrown by Send reach
+        /// pRetornoErro.
+        /// </summary>
+        private int fEnviarEmail(string pAssunto, string pMensagem, ref string pRetornoErro)
+        {
+            int functionReturnValue;
+            MailMessage mMail = new MailMessage();
+
+            //checks the fields
+            if(mRemetenteEmail.Trim() == "")
+            {
+                functionReturnValue = 1;
+                return functionReturnValue;
+            }
+
+            if(mDestinatariosEmail.Trim() == "")
+            {
+                functionReturnValue = 1;
+                return functionReturnValue;
+            }
+
+            if(mSMTP.Trim() == "")
+            {
+                functionReturnValue = 1;
+                return functionReturnValue;
+            }
+
+            //sender
+
+            var _with1 = mMail;
+            _with1.From = new MailAddress(mRemetenteEmail);
+
+            //recipients
+            _with1.To.Clear();
+            var _with2 = mDestinatariosEmail;
+            //If we have a semicolon in the end, we delete it.
+            if(mDestinatariosEmail.Substring(mDestinatariosEmail.Length - 1, 1) == ";")
+            {
+                _with2 = mDestinatariosEmail.Substring(0, mDestinatariosEmail.Length - 1);
+            }
+            
+            string[] Destinatarios = _with2.Split(';');
+
+            // UBound of the split array is its last index, so the loop covers every address.
+            var __loopTo = Microsoft.VisualBasic.Information.UBound(Destinatarios, 1);
+            for(int i = 0; i <= __loopTo; i++)
+                _with1.To.Add(new MailAddress(Destinatarios[i]));
+
+            //subject and message
+            _with1.Subject = pAssunto;
+            _with1.Body = pMensagem;
+            _with1.IsBodyHtml = true;
+
+            //attachmments
+            if(!string.IsNullOrEmpty(mAnexo))
+            {
+                var _with3 = _with1.Attachments;
+                _with3.Clear();
+                Attachment Anexo = new Attachment(mAnexo);
+                _with3.Add(Anexo);
+            }
+
+            //extra options
+            _with1.From = new MailAddress(mRemetenteEmail, mRemetenteNome);
+            _with1.Priority = MailPriority.Normal;
+
+            _with1.BodyEncoding = System.Text.Encoding.UTF8;
+
+            _with1 = null;
+
+
+            SmtpClient mSmtp = new SmtpClient(mSMTP, mPorta);
+            var _with4 = mSmtp;
+
+            _with4.UseDefaultCredentials = false;
+
+            _with4.PickupDirectoryLocation = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(SmtpDeliveryMethod.PickupDirectoryFromIis);
+
+            _with4.Credentials = new System.Net.NetworkCredential(this.mRemetenteEmail, this.mRemetentePwd);
+
+            _with4.EnableSsl = mSSL;
+
+            // Only customer "CST0284" keeps the caller's pUsaSSL_TLS choice; every other value,
+            // including a null CustomID, lets the port decide below.
+            if(mCustomID != "CST0284")
+            {
+                int _with5 = mSmtp.Port;
+                switch(_with5)
+                {
+                    // Ports 465, 587 and 993 force EnableSsl to true; any other port, such as 25,
+                    // forces it to false, overriding ConfiguraServidor.
+                    case 465:
+                    case 587:
+                    case 993:
+                        _with4.EnableSsl = true;
+                        break;
+                    default:
+                        _with4.EnableSsl = false;
+                        break;
+                }
+            }
+
+            _with4 = null;
+            try
+            {
+                // Send runs inside the try, so SMTP errors become return code 1 with the message
+                // and stack trace in pRetornoErro.
+                mSmtp.Send(mMail);
+                functionReturnValue = 0;
+                return functionReturnValue;
+            }
+            catch(Exception ex)
+            {
+                pRetornoErro = ex.Message + " - " + ex.StackTrace;
+                functionReturnValue = 1;
+                return functionReturnValue;
+            }
+            finally
+            {
+                // Disposing the message also releases the attachment file handle.
+                mMail.Dispose();
+            }
+        }
+
+    }
+
+}
