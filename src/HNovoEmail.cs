@@ -8,7 +8,7 @@ using Microsoft.VisualBasic;
 namespace CyriZo
 {
     [ClassInterface(ClassInterfaceType.AutoDual)]
-    public class HNovoEmail
+    public class HNovoEmail : IHNovoEmail
     {
 
         private string mSMTP;
@@ -85,6 +85,11 @@ namespace CyriZo
         {
             string aux = "";
             return fEnviarEmail(pAssunto, pMensagem, ref aux);
+        }
+
+        int IHNovoEmail.EnviarEmail(string pAssunto, string pMensagem, ref string pRetornoErro)
+        {
+            return fEnviarEmail(pAssunto, pMensagem, ref pRetornoErro);
         }
 
         /// <summary>

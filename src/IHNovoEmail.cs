@@ -1,8 +1,8 @@
 namespace CyriZo
 {
     /// <summary>
-    /// Declares EnviarEmail with a ref error string. HNovoEmail does not list this interface, and
-    /// its three-parameter method is named EnviarEmailRet.
+    /// Declares EnviarEmail with a ref error string. HNovoEmail implements it through the same send
+    /// as its EnviarEmailRet.
     /// </summary>
     public interface IHNovoEmail
     {
