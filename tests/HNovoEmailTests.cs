@@ -166,10 +166,8 @@ namespace CyriZo.Tests
         public void EnviaPelaInterface()
         {
             using var mServidor = NovoServidor();
-            IHNovoEmail mEmail = new HNovoEmail();
+            IHNovoEmail mEmail = NovoEmail(mServidor.Configuration.Port);
             mEmail.CustomID = "CST0001";
-            mEmail.ConfiguraServidor("127.0.0.1", mServidor.Configuration.Port, false);
-            mEmail.Remetente("Remetente", "remetente@cyrizo.test", "senha");
             mEmail.AdicionarDestinatario("ana@cyrizo.test");
             string mErro = "";
 
