@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Mail;
 using System.Security.Cryptography.X509Certificates;
@@ -60,7 +61,7 @@ namespace CyriZo
 
         public void RemoverDestinatario(string pDestinatarioEmail)
         {
-            mDestinatariosEmail = mDestinatariosEmail.Replace(pDestinatarioEmail + ";", "");
+            mDestinatariosEmail = string.Join(";", mDestinatariosEmail.Split(';').Where(d => d != pDestinatarioEmail));
         }
 
         public void RemoverTodosDestinatarios()
@@ -93,8 +94,8 @@ namespace CyriZo
         }
 
         /// <summary>
-        /// Returns 0 on success and 1 on any failure. Failures from validation or from building
-        /// addresses and the attachment set no error text, and only exceptions thrown by Send reach
+        /// Returns 0 on success and 1 on any failure. Failures from validation set no error text;
+        /// exceptions from building the addresses and the attachment, or thrown by Send, reach
         /// pRetornoErro.
         /// </summary>
         private int fEnviarEmail(string pAssunto, string pMensagem, ref string pRetornoErro)
@@ -121,84 +122,86 @@ namespace CyriZo
                 return functionReturnValue;
             }
 
-            //sender
-
-            var _with1 = mMail;
-            _with1.From = new MailAddress(mRemetenteEmail);
-
-            //recipients
-            _with1.To.Clear();
-            var _with2 = mDestinatariosEmail;
-            //If we have a semicolon in the end, we delete it.
-            if(mDestinatariosEmail.Substring(mDestinatariosEmail.Length - 1, 1) == ";")
-            {
-                _with2 = mDestinatariosEmail.Substring(0, mDestinatariosEmail.Length - 1);
-            }
-            
-            string[] Destinatarios = _with2.Split(';');
-
-            // UBound of the split array is its last index, so the loop covers every address.
-            var __loopTo = Microsoft.VisualBasic.Information.UBound(Destinatarios, 1);
-            for(int i = 0; i <= __loopTo; i++)
-                _with1.To.Add(new MailAddress(Destinatarios[i]));
-
-            //subject and message
-            _with1.Subject = pAssunto;
-            _with1.Body = pMensagem;
-            _with1.IsBodyHtml = true;
-
-            //attachmments
-            if(!string.IsNullOrEmpty(mAnexo))
-            {
-                var _with3 = _with1.Attachments;
-                _with3.Clear();
-                Attachment Anexo = new Attachment(mAnexo);
-                _with3.Add(Anexo);
-            }
-
-            //extra options
-            _with1.From = new MailAddress(mRemetenteEmail, mRemetenteNome);
-            _with1.Priority = MailPriority.Normal;
-
-            _with1.BodyEncoding = System.Text.Encoding.UTF8;
-
-            _with1 = null;
-
-
-            SmtpClient mSmtp = new SmtpClient(mSMTP, mPorta);
-            var _with4 = mSmtp;
-
-            _with4.UseDefaultCredentials = false;
-
-            _with4.PickupDirectoryLocation = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(SmtpDeliveryMethod.PickupDirectoryFromIis);
-
-            _with4.Credentials = new System.Net.NetworkCredential(this.mRemetenteEmail, this.mRemetentePwd);
-
-            _with4.EnableSsl = mSSL;
-
-            // Only customer "CST0284" keeps the caller's pUsaSSL_TLS choice; every other value,
-            // including a null CustomID, lets the port decide below.
-            if(mCustomID != "CST0284")
-            {
-                int _with5 = mSmtp.Port;
-                switch(_with5)
-                {
-                    // Ports 465, 587 and 993 force EnableSsl to true; any other port, such as 25,
-                    // forces it to false, overriding ConfiguraServidor.
-                    case 465:
-                    case 587:
-                    case 993:
-                        _with4.EnableSsl = true;
-                        break;
-                    default:
-                        _with4.EnableSsl = false;
-                        break;
-                }
-            }
-
-            _with4 = null;
             try
             {
+                // Building the message runs inside the try too, so an invalid address or a missing
+                // attachment file also becomes return code 1 with its error text.
+                //sender
+
+                var _with1 = mMail;
+                _with1.From = new MailAddress(mRemetenteEmail);
+
+                //recipients
+                _with1.To.Clear();
+                var _with2 = mDestinatariosEmail;
+                //If we have a semicolon in the end, we delete it.
+                if(mDestinatariosEmail.Substring(mDestinatariosEmail.Length - 1, 1) == ";")
+                {
+                    _with2 = mDestinatariosEmail.Substring(0, mDestinatariosEmail.Length - 1);
+                }
+            
+                string[] Destinatarios = _with2.Split(';');
+
+                // UBound of the split array is its last index, so the loop covers every address.
+                var __loopTo = Microsoft.VisualBasic.Information.UBound(Destinatarios, 1);
+                for(int i = 0; i <= __loopTo; i++)
+                    _with1.To.Add(new MailAddress(Destinatarios[i]));
+
+                //subject and message
+                _with1.Subject = pAssunto;
+                _with1.Body = pMensagem;
+                _with1.IsBodyHtml = true;
+
+                //attachmments
+                if(!string.IsNullOrEmpty(mAnexo))
+                {
+                    var _with3 = _with1.Attachments;
+                    _with3.Clear();
+                    Attachment Anexo = new Attachment(mAnexo);
+                    _with3.Add(Anexo);
+                }
+
+                //extra options
+                _with1.From = new MailAddress(mRemetenteEmail, mRemetenteNome);
+                _with1.Priority = MailPriority.Normal;
+
+                _with1.BodyEncoding = System.Text.Encoding.UTF8;
+
+                _with1 = null;
+
+
+                using SmtpClient mSmtp = new SmtpClient(mSMTP, mPorta);
+                var _with4 = mSmtp;
+
+                _with4.UseDefaultCredentials = false;
+
+                _with4.PickupDirectoryLocation = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(SmtpDeliveryMethod.PickupDirectoryFromIis);
+
+                _with4.Credentials = new System.Net.NetworkCredential(this.mRemetenteEmail, this.mRemetentePwd);
+
+                _with4.EnableSsl = mSSL;
+
+                // Only customer "CST0284" keeps the caller's pUsaSSL_TLS choice on every port; every
+                // other value, including a null CustomID, lets the port decide below.
+                if(mCustomID != "CST0284")
+                {
+                    int _with5 = mSmtp.Port;
+                    switch(_with5)
+                    {
+                        // Ports 465, 587 and 993 force EnableSsl to true; any other port, such as 25,
+                        // keeps the pUsaSSL_TLS given to ConfiguraServidor.
+                        case 465:
+                        case 587:
+                        case 993:
+                            _with4.EnableSsl = true;
+                            break;
+                        default:
+                            _with4.EnableSsl = mSSL;
+                            break;
+                    }
+                }
+
+                _with4 = null;
                 // Send runs inside the try, so SMTP errors become return code 1 with the message
                 // and stack trace in pRetornoErro.
                 mSmtp.Send(mMail);

@@ -142,6 +142,25 @@ namespace CyriZo.Tests
         }
 
         [Fact]
+        public void EnderecoInvalidoOuAnexoAusenteRetornaUmComOErro()
+        {
+            using var mServidor = NovoServidor();
+            var mEmail = NovoEmail(mServidor.Configuration.Port);
+            mEmail.AdicionarDestinatario("não é endereço");
+            string mErro = "";
+
+            Assert.Equal(1, mEmail.EnviarEmailRet("Assunto", "<p>corpo</p>", ref mErro));
+            Assert.StartsWith("The specified string is not in the form required for an e-mail address.", mErro);
+
+            mEmail.RemoverTodosDestinatarios();
+            mEmail.AdicionarDestinatario("ana@cyrizo.test");
+            mEmail.AdicionarAnexo(Path.Combine(Path.GetTempPath(), "anexo-ausente.txt"));
+            Assert.Equal(1, mEmail.EnviarEmailRet("Assunto", "<p>corpo</p>", ref mErro));
+            Assert.Contains("anexo-ausente.txt", mErro);
+            Assert.Equal(0, mServidor.ReceivedEmailCount);
+        }
+
+        [Fact]
         public void PortaDecideTlsSalvoParaCST0284()
         {
             using var mServidor = NovoServidor();
@@ -151,12 +170,14 @@ namespace CyriZo.Tests
             mEmail.CustomID = "CST0001";
             string mErro = "";
 
-            Assert.Equal(0, mEmail.EnviarEmailRet("Assunto", "<p>corpo</p>", ref mErro));
-            Assert.Equal(1, mServidor.ReceivedEmailCount);
+            // Outside ports 465, 587 and 993, TLS that was asked for stays on: no message in clear.
+            Assert.Equal(1, mEmail.EnviarEmailRet("Assunto", "<p>corpo</p>", ref mErro));
+            Assert.Equal(0, mServidor.ReceivedEmailCount);
 
             using var mSemTls = NovoServidor();
             mEmail.ConfiguraServidor("127.0.0.1", mSemTls.Configuration.Port, true);
             mEmail.CustomID = "CST0284";
+            mErro = "";
             Assert.Equal(1, mEmail.EnviarEmailRet("Assunto", "<p>corpo</p>", ref mErro));
             Assert.NotEqual("", mErro);
             Assert.Equal(0, mSemTls.ReceivedEmailCount);
