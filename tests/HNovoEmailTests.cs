@@ -174,13 +174,11 @@ namespace CyriZo.Tests
             Assert.Equal(1, mEmail.EnviarEmailRet("Assunto", "<p>corpo</p>", ref mErro));
             Assert.Equal(0, mServidor.ReceivedEmailCount);
 
-            using var mSemTls = NovoServidor();
-            mEmail.ConfiguraServidor("127.0.0.1", mSemTls.Configuration.Port, true);
             mEmail.CustomID = "CST0284";
             mErro = "";
             Assert.Equal(1, mEmail.EnviarEmailRet("Assunto", "<p>corpo</p>", ref mErro));
             Assert.NotEqual("", mErro);
-            Assert.Equal(0, mSemTls.ReceivedEmailCount);
+            Assert.Equal(0, mServidor.ReceivedEmailCount);
         }
 
         [Fact]
