@@ -128,80 +128,72 @@ namespace CyriZo
                 // attachment file also becomes return code 1 with its error text.
                 //sender
 
-                var _with1 = mMail;
-                _with1.From = new MailAddress(mRemetenteEmail);
+                mMail.From = new MailAddress(mRemetenteEmail);
 
                 //recipients
-                _with1.To.Clear();
-                var _with2 = mDestinatariosEmail;
+                mMail.To.Clear();
+                var ListaDestinatarios = mDestinatariosEmail;
                 //If we have a semicolon in the end, we delete it.
                 if(mDestinatariosEmail.Substring(mDestinatariosEmail.Length - 1, 1) == ";")
                 {
-                    _with2 = mDestinatariosEmail.Substring(0, mDestinatariosEmail.Length - 1);
+                    ListaDestinatarios = mDestinatariosEmail.Substring(0, mDestinatariosEmail.Length - 1);
                 }
             
-                string[] Destinatarios = _with2.Split(';');
+                string[] Destinatarios = ListaDestinatarios.Split(';');
 
                 // UBound of the split array is its last index, so the loop covers every address.
                 var __loopTo = Microsoft.VisualBasic.Information.UBound(Destinatarios, 1);
                 for(int i = 0; i <= __loopTo; i++)
-                    _with1.To.Add(new MailAddress(Destinatarios[i]));
+                    mMail.To.Add(new MailAddress(Destinatarios[i]));
 
                 //subject and message
-                _with1.Subject = pAssunto;
-                _with1.Body = pMensagem;
-                _with1.IsBodyHtml = true;
+                mMail.Subject = pAssunto;
+                mMail.Body = pMensagem;
+                mMail.IsBodyHtml = true;
 
                 //attachmments
                 if(!string.IsNullOrEmpty(mAnexo))
                 {
-                    var _with3 = _with1.Attachments;
-                    _with3.Clear();
+                    mMail.Attachments.Clear();
                     Attachment Anexo = new Attachment(mAnexo);
-                    _with3.Add(Anexo);
+                    mMail.Attachments.Add(Anexo);
                 }
 
                 //extra options
-                _with1.From = new MailAddress(mRemetenteEmail, mRemetenteNome);
-                _with1.Priority = MailPriority.Normal;
+                mMail.From = new MailAddress(mRemetenteEmail, mRemetenteNome);
+                mMail.Priority = MailPriority.Normal;
 
-                _with1.BodyEncoding = System.Text.Encoding.UTF8;
-
-                _with1 = null;
+                mMail.BodyEncoding = System.Text.Encoding.UTF8;
 
 
                 using SmtpClient mSmtp = new SmtpClient(mSMTP, mPorta);
-                var _with4 = mSmtp;
+                mSmtp.UseDefaultCredentials = false;
 
-                _with4.UseDefaultCredentials = false;
+                mSmtp.PickupDirectoryLocation = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(SmtpDeliveryMethod.PickupDirectoryFromIis);
 
-                _with4.PickupDirectoryLocation = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(SmtpDeliveryMethod.PickupDirectoryFromIis);
+                mSmtp.Credentials = new System.Net.NetworkCredential(this.mRemetenteEmail, this.mRemetentePwd);
 
-                _with4.Credentials = new System.Net.NetworkCredential(this.mRemetenteEmail, this.mRemetentePwd);
-
-                _with4.EnableSsl = mSSL;
+                mSmtp.EnableSsl = mSSL;
 
                 // Only customer "CST0284" keeps the caller's pUsaSSL_TLS choice on every port; every
                 // other value, including a null CustomID, lets the port decide below.
                 if(mCustomID != "CST0284")
                 {
-                    int _with5 = mSmtp.Port;
-                    switch(_with5)
+                    switch(mSmtp.Port)
                     {
                         // Ports 465, 587 and 993 force EnableSsl to true; any other port, such as 25,
                         // keeps the pUsaSSL_TLS given to ConfiguraServidor.
                         case 465:
                         case 587:
                         case 993:
-                            _with4.EnableSsl = true;
+                            mSmtp.EnableSsl = true;
                             break;
                         default:
-                            _with4.EnableSsl = mSSL;
+                            mSmtp.EnableSsl = mSSL;
                             break;
                     }
                 }
 
-                _with4 = null;
                 // Send runs inside the try, so SMTP errors become return code 1 with the message
                 // and stack trace in pRetornoErro.
                 mSmtp.Send(mMail);
