@@ -142,8 +142,7 @@ namespace CyriZo
                 string[] Destinatarios = ListaDestinatarios.Split(';');
 
                 // UBound of the split array is its last index, so the loop covers every address.
-                var __loopTo = Microsoft.VisualBasic.Information.UBound(Destinatarios, 1);
-                for(int i = 0; i <= __loopTo; i++)
+                for(int i = 0; i <= Microsoft.VisualBasic.Information.UBound(Destinatarios, 1); i++)
                     mMail.To.Add(new MailAddress(Destinatarios[i]));
 
                 //subject and message
